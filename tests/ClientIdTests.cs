@@ -8,14 +8,17 @@ public class ClientIdTests : IDisposable
 {
 	private const string FixedId = "A0B0AF95-B63E-4250-9687-C65BCB0C88B6";
 	private readonly CWAHelper helper = new CWAHelper();
+	private readonly string folder;
 	private readonly string path;
 
 	public ClientIdTests()
 	{
-		path = Path.Combine(helper.GetProgramFilesObrotroLocation(), "ClientID.txt");
+		folder = helper.GetProgramFilesObrotroLocation();
+		path = Path.Combine(folder, "ClientID.txt");
+		Directory.CreateDirectory(folder);
 	}
 
-	public void Dispose() => File.Delete(path);
+	public void Dispose() => Directory.Delete(folder, true);
 
 	[Fact]
 	public void CreatesAnIdThatIsReadBack()
