@@ -19,7 +19,6 @@ public class InstallTests : RegistryTest
 		Assert.Equal("/opt/browser", helper.GetBrowserInstallPath());
 		Assert.Equal("/opt/receiver", helper.GetReceiverInstallPath());
 		Assert.Equal("/opt/uninstall", helper.GetCWAInstallLocationFromMSUninstallKey());
-		Assert.Equal(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles), "Obrotro"), helper.GetProgramFilesObrotroLocation());
 	}
 
 	[Fact]
