@@ -119,7 +119,7 @@ namespace UtilityDotNet
                 // version.
                 if (fileSystem.FileExists(appxManifestPath))
                 {
-                    var reader = XmlReader.Create(appxManifestPath);
+                    using var reader = XmlReader.Create(appxManifestPath);
                     if (reader.ReadToFollowing("Identity"))
                     {
                         storeAppVersion = reader.GetAttribute("Version");
@@ -151,6 +151,7 @@ namespace UtilityDotNet
             {
                 storeAppVersion = registryServices.GetStringValue(rk, winOSDisplayVersionRegKey);
 			}
+			rk?.Close();
 			
 			return storeAppVersion;
 		}
@@ -169,6 +170,7 @@ namespace UtilityDotNet
                 winOSType = registryServices.GetStringValue(rk, winOSProductNameRegKey);
             }
 
+            rk?.Close();
             return winOSType;
         }
 
@@ -191,6 +193,7 @@ namespace UtilityDotNet
             // Example: "Windows/10.0 (23H2 Build 22631.3007)". Major and minor come from the
             // runtime, and UBR reads 0 when the value is missing.
             winOSVersion = $"Windows/{winOSMajorVersion}.{winOSMinorVersion} ({winOSDisplayVersion} Build {winOSBuildVersion}.{winOSUpdateBuildRevision})";
+            rk?.Close();
             return winOSVersion;
         }
 
@@ -226,6 +229,7 @@ namespace UtilityDotNet
                 Object isStoreReg = registryServices.GetValue(rk, appTypeRegKey);
                 isStoreApp = (isStoreReg != null);
 			}
+			rk?.Close();
 			return isStoreApp;
 		}
 
@@ -374,10 +378,12 @@ namespace UtilityDotNet
             if ((rk = registryServices.OpenSubKey(regPath, RegistryBase.HKLM)) != null)
             {
                 value = registryServices.GetStringValue(rk, regKeyName);
+                rk.Close();
             }
             if (string.IsNullOrWhiteSpace(value) && (rk = registryServices.OpenSubKey(regPath, RegistryBase.HKCU)) != null)
             {
                 value = registryServices.GetStringValue(rk, regKeyName);
+                rk.Close();
             }
             return value;
         }
@@ -486,9 +492,12 @@ namespace UtilityDotNet
                             // is returned.
                             if (tokenType != TOKEN_ELEVATION_TYPE.TokenElevationTypeFull)
                             {
+                                Marshal.FreeHGlobal(unmanagedType);
+                                Win32APIHelper.CloseHandle(hProcess);
                                 break;
                             }
                         }
+                        Marshal.FreeHGlobal(unmanagedType);
                     }
                     Win32APIHelper.CloseHandle(hProcess);
                 }
@@ -508,6 +517,7 @@ namespace UtilityDotNet
             if ((rk = registryServices.OpenSubKey(GetUninstallRegPath(), registryBase))!= null)
             {
                 version = registryServices.GetStringValue(rk, DisplayVersion);
+                rk.Close();
             }
 
             return !String.IsNullOrWhiteSpace(version);
@@ -529,6 +539,7 @@ namespace UtilityDotNet
                 if ((rk = registryServices.OpenSubKey(GetUninstallRegPath(), registryBase)) != null)
                 {
                     var installType = registryServices.GetStringValue(rk, installTypeRegKey, null, true);
+                    rk.Close();
 
                     storeWin32App = installType.Equals(CWAHelper.storeWin32App, StringComparison.OrdinalIgnoreCase);
 
@@ -1111,6 +1122,7 @@ namespace UtilityDotNet
                         ibc.CEBVersion = registryServices.GetStringValue(rk, CEBVersion).Trim();
                         ibc.MinSupportedCWAVersion = registryServices.GetStringValue(rk, MinSupportedCWAVersion).Trim();
                         ibc.MaxSupportedCWAVersion = registryServices.GetStringValue(rk, MaxSupportedCWAVersion).Trim();
+                        rk.Close();
                         break;
                     }
                 }
@@ -1129,11 +1141,13 @@ namespace UtilityDotNet
                 if ((rk = registryServices.OpenSubKey(GetUninstallRegPath(), RegistryBase.HKLM)) != null)
                 {
                     installLocation = registryServices.GetStringValue(rk, InstallLocation);
+                    rk.Close();
                 }
                 if (string.IsNullOrWhiteSpace(installLocation) &&
                     (rk = registryServices.OpenSubKey(GetUninstallRegPath(), RegistryBase.HKCU)) != null)
                 {
                     installLocation = registryServices.GetStringValue(rk, InstallLocation);
+                    rk.Close();
                 }
 
                 return installLocation;
@@ -1155,6 +1169,7 @@ namespace UtilityDotNet
                 if ((rk = registryServices.OpenSubKey(userArchRegPath, RegistryBase.HKLM)) != null)
                 {
                     sArch = registryServices.GetStringValue(rk, userArchRegkey);
+                    rk.Close();
                 }
             }
             catch (Exception)
@@ -1225,7 +1240,7 @@ namespace UtilityDotNet
                     if (identity.IsSystem)
                     {
                         var token = GetTokenOfLoggedOnUserUtil();
-                        var tokenSafeHandle = new SafeAccessTokenHandle(token);
+                        using var tokenSafeHandle = new SafeAccessTokenHandle(token);
                         WindowsIdentity.RunImpersonated(tokenSafeHandle, () =>
                         {
                             identityName = WindowsIdentity.GetCurrent()?.Name;
