@@ -20,7 +20,7 @@ namespace UtilityDotNet
 	[SupportedOSPlatform("windows")]
 	public class CWAHelper : ICWAHelper
 	{
-		private const string STATIC_ClIENT_ID = "A0B0AF95-B63E-4250-9687-C65BCB0C88B6";
+		private const string STATIC_CLIENT_ID = "A0B0AF95-B63E-4250-9687-C65BCB0C88B6";
 
 		private readonly IFileSystem fileSystem;
 		private readonly IRegistryServices registryServices;
@@ -140,20 +140,20 @@ namespace UtilityDotNet
         /// </summary>
         private string GetWin32CWAAppVersion()
 		{
-			string storeAppVersion = string.Empty;
+			string appVersion = string.Empty;
 
 			RegistryKey rk = null;
             if ((rk = registryServices.OpenSubKey(GetUninstallRegPath(), RegistryBase.HKLM)) != null)
             {
-                storeAppVersion = registryServices.GetStringValue(rk, winOSDisplayVersionRegKey);
+                appVersion = registryServices.GetStringValue(rk, DisplayVersion);
 			}
 			else if ((rk = registryServices.OpenSubKey(GetUninstallRegPath(), RegistryBase.HKCU)) != null)
             {
-                storeAppVersion = registryServices.GetStringValue(rk, winOSDisplayVersionRegKey);
+                appVersion = registryServices.GetStringValue(rk, DisplayVersion);
 			}
 			rk?.Close();
 			
-			return storeAppVersion;
+			return appVersion;
 		}
 
         private string GetWin32OSType()
@@ -273,7 +273,7 @@ namespace UtilityDotNet
 		{
 			bool bSuccess = true;
 
-			string sClientIdInFile = STATIC_ClIENT_ID;
+			string sClientIdInFile = STATIC_CLIENT_ID;
 			bool bNewClientIdNeeded = true;
 			
 			string tempLocation = string.Empty;
@@ -322,12 +322,12 @@ namespace UtilityDotNet
         /// </summary>
         public string GetClientIdForWindows()
         {
-            string sClientIdInFile = STATIC_ClIENT_ID;
+            string sClientIdInFile = STATIC_CLIENT_ID;
 
 			try
 			{
 				string tempLocation = GetProgramFilesObrotroLocation();
-				bool isClientIDGenearated = false;
+				bool isClientIDGenerated = false;
 				string sClientIdPath = Path.Combine(tempLocation, ClientIdTxtFileName);
 				if (fileSystem.FileExists(sClientIdPath))
 				{
@@ -338,7 +338,7 @@ namespace UtilityDotNet
 					// The file holds a bare GUID, so braces are added to match the braced form
 					// TryParse accepts as well.
 					if (Guid.TryParse("{" + sClientIdInFile + "}", out var guid))
-						isClientIDGenearated = true;
+						isClientIDGenerated = true;
 				}
 				else
 				{
@@ -349,17 +349,17 @@ namespace UtilityDotNet
 						sClientIdInFile = fileSystem.ReadAllText(sClientIdPath, Encoding.Unicode).Trim().TrimEnd('\0');
 
 						if (Guid.TryParse("{" + sClientIdInFile + "}", out var guid))
-							isClientIDGenearated = true;
+							isClientIDGenerated = true;
 					}
 				}
-				if (!isClientIDGenearated)
+				if (!isClientIDGenerated)
 				{
-					sClientIdInFile = STATIC_ClIENT_ID;
+					sClientIdInFile = STATIC_CLIENT_ID;
 				}
 			}
 			catch (Exception ex)
 			{
-				sClientIdInFile = STATIC_ClIENT_ID;
+				sClientIdInFile = STATIC_CLIENT_ID;
 			}
 
             // The suffix makes the ID differ per user on a shared machine; the fixed ID plus
@@ -464,8 +464,8 @@ namespace UtilityDotNet
             IntPtr hProcess;
 			TOKEN_ELEVATION_TYPE tokenType;
 			int szType;
-            uint dw = 0;
-            IntPtr unmanagedType;
+            uint returnLength = 0;
+            IntPtr elevationTypeBuffer;
             bool ret;
 
 			foreach (var proc in procExplorerInstances)
@@ -482,22 +482,22 @@ namespace UtilityDotNet
                         tokenType = TOKEN_ELEVATION_TYPE.TokenElevationTypeDefault;
                         // TokenElevationType is a 4-byte enum, so an int-sized buffer is enough.
                         szType = Marshal.SizeOf((int)tokenType);
-                        unmanagedType = Marshal.AllocHGlobal(szType);
-                        ret = Win32APIHelper.GetTokenInformation(hTokenUserToken, TOKEN_INFORMATION_CLASS.TokenElevationType, unmanagedType, (uint)szType, out dw);
+                        elevationTypeBuffer = Marshal.AllocHGlobal(szType);
+                        ret = Win32APIHelper.GetTokenInformation(hTokenUserToken, TOKEN_INFORMATION_CLASS.TokenElevationType, elevationTypeBuffer, (uint)szType, out returnLength);
                         if (ret)
                         {
-                            tokenType = (TOKEN_ELEVATION_TYPE)Marshal.ReadInt32(unmanagedType);
+                            tokenType = (TOKEN_ELEVATION_TYPE)Marshal.ReadInt32(elevationTypeBuffer);
                             // Stops at the first token that is not fully elevated, preferring a
                             // non-elevated user token; if every candidate is elevated the last one
                             // is returned.
                             if (tokenType != TOKEN_ELEVATION_TYPE.TokenElevationTypeFull)
                             {
-                                Marshal.FreeHGlobal(unmanagedType);
+                                Marshal.FreeHGlobal(elevationTypeBuffer);
                                 Win32APIHelper.CloseHandle(hProcess);
                                 break;
                             }
                         }
-                        Marshal.FreeHGlobal(unmanagedType);
+                        Marshal.FreeHGlobal(elevationTypeBuffer);
                     }
                     Win32APIHelper.CloseHandle(hProcess);
                 }
@@ -671,8 +671,8 @@ namespace UtilityDotNet
 
                 // RegOpenCurrentUser opens the hive of the impersonated user, so it must run after
                 // ImpersonateLoggedOnUser succeeds.
-                Win32APIHelper.RegOpenCurrentUser(1U, out var intPtr);
-                using (var safeRegistryHandle = new SafeRegistryHandle(intPtr, true))
+                Win32APIHelper.RegOpenCurrentUser(1U, out var currentUserKeyHandle);
+                using (var safeRegistryHandle = new SafeRegistryHandle(currentUserKeyHandle, true))
                 {
                     var userKeyWithToken = RegistryKey.FromHandle(safeRegistryHandle);
                     userKey = userKeyWithToken;
@@ -1011,7 +1011,7 @@ namespace UtilityDotNet
 		private bool IsLoggedInUserAdmin()
 		{
 			var isAdmin = false;
-			IntPtr hTermServToken = IntPtr.Zero;
+			IntPtr elevationTypeBuffer = IntPtr.Zero;
 			try
 			{
 				using (var userIdentity = WindowsIdentity.GetCurrent())
@@ -1025,14 +1025,14 @@ namespace UtilityDotNet
 					else
 					{
 						int sz = Marshal.SizeOf(typeof(int));
-						hTermServToken = Marshal.AllocHGlobal(sz);
+						elevationTypeBuffer = Marshal.AllocHGlobal(sz);
 
 						IntPtr hToken = userIdentity.Token;
 						var tokenInformationLength = Marshal.SizeOf(typeof(int));
 
 						if (!Win32APIHelper.GetTokenInformation(hToken,
 							TOKEN_INFORMATION_CLASS.TokenElevationType,
-							hTermServToken,
+							elevationTypeBuffer,
 							tokenInformationLength,
 							out tokenInformationLength))
 						{
@@ -1042,7 +1042,7 @@ namespace UtilityDotNet
 							throw new InvalidOperationException("Couldn't get token information", ex);
 						}
 
-						var elevationType = (TOKEN_ELEVATION_TYPE)Marshal.ReadInt32(hTermServToken);
+						var elevationType = (TOKEN_ELEVATION_TYPE)Marshal.ReadInt32(elevationTypeBuffer);
 						switch (elevationType)
 						{
 							case TOKEN_ELEVATION_TYPE.TokenElevationTypeDefault:
@@ -1067,8 +1067,8 @@ namespace UtilityDotNet
 			}
 			finally
 			{
-				if (hTermServToken != IntPtr.Zero)
-					Marshal.FreeHGlobal(hTermServToken);
+				if (elevationTypeBuffer != IntPtr.Zero)
+					Marshal.FreeHGlobal(elevationTypeBuffer);
 			}
 			return isAdmin;
 		}
