@@ -249,20 +249,12 @@ namespace UtilityDotNet
 
         public string GetOSTypeForWindows()
         {
-            string sWin32OSType = "";
-
-            sWin32OSType = GetWin32OSType();
-
-            return sWin32OSType;
+            return GetWin32OSType();
         }
 
         public string GetDetailedWin32OSVersionForUserAgent()
         {
-            string sWin32OSVersionForUserAgent = "";
-
-            sWin32OSVersionForUserAgent = _GetDetailedWin32OSVersionForUserAgent();
-
-            return sWin32OSVersionForUserAgent;
+            return _GetDetailedWin32OSVersionForUserAgent();
         }
 
         /// <summary>
@@ -308,7 +300,7 @@ namespace UtilityDotNet
 					fileSystem.WriteAllText(sClientIdPath, Guid.NewGuid().ToString(), new UnicodeEncoding(bigEndian: false, byteOrderMark: false));
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				bSuccess = false;
 			}
@@ -357,7 +349,7 @@ namespace UtilityDotNet
 					sClientIdInFile = STATIC_CLIENT_ID;
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				sClientIdInFile = STATIC_CLIENT_ID;
 			}
@@ -416,7 +408,7 @@ namespace UtilityDotNet
 			{
 				// Nothing is added between the two parts, so the install folder value must end
 				// with a backslash.
-				string tempLocation = GetClientInstallPath() + $"Receiver\\BuildInformation.txt";
+				string tempLocation = GetClientInstallPath() + "Receiver\\BuildInformation.txt";
 				if (fileSystem.FileExists(tempLocation))
 				{
 					branchName = fileSystem.ReadAllLines(tempLocation)[0];
@@ -436,7 +428,7 @@ namespace UtilityDotNet
 
 				return bIsInternal;
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return bIsInternal;
 			}
@@ -444,9 +436,7 @@ namespace UtilityDotNet
 
 		public string GetProgramFilesObrotroLocation()
 		{
-			string sPathToReturn = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ObrotroBaseFolderName);
-			
-			return sPathToReturn;
+			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ObrotroBaseFolderName);
 		}
 
         public IntPtr GetTokenOfLoggedOnUserUtil() => GetTokenOfLoggedOnUserUsingProcess(ExplorerProcessName);
@@ -663,7 +653,7 @@ namespace UtilityDotNet
 		{
 			bool? isEnabledInHkcuGpo = null;
 			bool impersonated = false;
-			RegistryKey? userKey = null;
+			RegistryKey userKey = null;
 			
 			try
 			{
@@ -975,7 +965,6 @@ namespace UtilityDotNet
         public bool IsUserAdmin(IntPtr loggedInUserToken = default)
         {
             var isAdmin = false;
-            IntPtr hTermServToken = IntPtr.Zero;
             try
             {
                 // A nonzero token is impersonated so the role check sees that user, not the
@@ -992,14 +981,9 @@ namespace UtilityDotNet
 					isAdmin = IsLoggedInUserAdmin();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 isAdmin = false;
-            }
-            finally
-            {
-                if (hTermServToken != IntPtr.Zero)
-                    Marshal.FreeHGlobal(hTermServToken);
             }
             return isAdmin;
         }
@@ -1061,7 +1045,7 @@ namespace UtilityDotNet
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				isAdmin = false;
 			}
@@ -1231,8 +1215,7 @@ namespace UtilityDotNet
             var identityName = string.Empty;
             try
             {
-                WindowsIdentity identity;
-                using (identity = WindowsIdentity.GetCurrent())
+                using (var identity = WindowsIdentity.GetCurrent())
                 {
                     // Under SYSTEM the current identity is the machine account, so the name is
                     // read while impersonating the explorer token of this session to get the
@@ -1262,7 +1245,7 @@ namespace UtilityDotNet
                     hash = "_" + (str.Length > 15 ? str.Substring(0, 15) : str);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return string.Empty;
             }
