@@ -1083,9 +1083,7 @@ namespace UtilityDotNet
             {
                 return InstalledPackages.None;
             }
-            // Bit 1 marks the enterprise browser and bit 2 the workspace app, so both installed
-            // gives 3.
-            return (InstalledPackages)((bCebInstalled ? 1 : 0) | (bCwaInstalled ? 2 : 0));
+            return (bCebInstalled ? InstalledPackages.CEB : InstalledPackages.None) | (bCwaInstalled ? InstalledPackages.CWA : InstalledPackages.None);
         }
 
         /// <summary>
